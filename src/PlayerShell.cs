@@ -106,7 +106,7 @@ internal static class PlayerShell
             Vector3[] Band(int band, int corner) => Enumerable.Range(0, Segments)
                 .Select(side => vertices[(band * Segments + side) * 4 + corner]).ToArray();
         }
-        hitboxes.Prism(MeshVertices("Curved control panel"), rowPairs: true);
+        hitboxes.Prism(MeshVertices("Curved control panel"), alongY: true);
         foreach (var name in new[] { "Dark hinge seat", "Jack socket", "Plug housing", "Plug boot", "Cable splitter", "Left earbud stem", "Right earbud stem" })
         {
             var part = shell.Find(name);
@@ -115,12 +115,12 @@ internal static class PlayerShell
             // zero.
             hitboxes.Box(new Bounds(part.localPosition, part.localScale));
         }
-        hitboxes.Prism(MeshVertices("Low beveled hinge"), rowPairs: true);
+        hitboxes.Prism(MeshVertices("Low beveled hinge"), alongY: true);
         // The 8 matches the number of sides per ring in CableMesh.
         hitboxes.Tube(MeshVertices("Coiled headphone lead"), 8, 3);
         foreach (var side in new[] { "Left earbud", "Right earbud" })
         {
-            hitboxes.Prism(MeshVertices(side + " red collar").Concat(MeshVertices(side + " faceted housing")), rowPairs: true);
+            hitboxes.Prism(MeshVertices(side + " red collar").Concat(MeshVertices(side + " faceted housing")), alongY: true);
             hitboxes.Tube(MeshVertices(side + " lead"), 8, 3);
         }
 

@@ -153,7 +153,7 @@ namespace ValsaFen
                         if (include(crossing)) points.Add(crossing);
                     }
                 }
-            hitboxes.Prism(points);
+            hitboxes.Prism(points, true);
         }
     }
 }

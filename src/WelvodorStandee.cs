@@ -241,7 +241,7 @@ internal static class WelvodorStandee
                 hitboxes.Prism(new[] {
                     fv(lower[i], lowerEdge), fv(lower[i + 1], lowerEdge),
                     fv(upper[i + 1], upperEdge), fv(upper[i], upperEdge),
-                }, -HalfThickness, HalfThickness);
+                }, -HalfThickness, HalfThickness, false);
             }
         }
     }
