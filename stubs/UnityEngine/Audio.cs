@@ -169,7 +169,6 @@ namespace UnityEngine.Networking
                 rate = samples.WaveFormat.SampleRate;
                 while ((read = samples.Read(buffer)) > 0) data.AddRange(buffer.AsSpan(0, read));
             }
-            if (data.Count == 0) throw new InvalidDataException("no audio frames in " + path);
             var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Count / channels, channels, rate, false);
             clip.SetData(data.ToArray(), 0);
             return clip;
