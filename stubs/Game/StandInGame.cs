@@ -50,12 +50,24 @@ public static class StandInGame
         Object.DontDestroyOnLoad(templates);
         foreach (var template in Templates)
             Resources.Put(template.Path, BuildTemplate(templates.transform, template));
-        _ = ValuablePresets.GenericValuablePreset;
+        // The one level a run starts on draws from the generic preset and from its own preset of the vanilla valuables.
+        var level = ScriptableObject.CreateInstance<Level>();
+        level.name = "Level - Stand-in";
+        level.ValuablePresets.Add(ValuablePresets.GenericValuablePreset);
+        level.ValuablePresets.Add(Preset("Valuables - Stand-in"));
+        foreach (var template in Templates)
+            Preset("Valuables - Stand-in").For(template.Volume).Add(new PrefabRef(template.Path));
 
+        // The game's managers and the local player outlive scene loads; the menu scene opens at once.
         var game = new GameObject("Game");
+        Object.DontDestroyOnLoad(game);
         game.AddComponent<EnemyDirector>();
         game.AddComponent<ChatManager>();
+        game.AddComponent<RunManager>().levelFirst = level;
         BuildPlayer();
+        StandIn.Scenes["Menu"] = () => new GameObject("Menu Page Main").AddComponent<MenuPageMain>();
+        StandIn.Scenes["Main"] = () => new GameObject("Level Generator", typeof(RoundDirector), typeof(ValuableDirector), typeof(LevelGenerator));
+        UnityEngine.SceneManagement.SceneManager.Load("Menu", new AsyncOperation());
     }
 
     private static GameObject BuildTemplate(Transform parent,
@@ -100,6 +112,7 @@ public static class StandInGame
     {
         var player = new GameObject("Player");
         player.SetActive(false);
+        Object.DontDestroyOnLoad(player);
         var body = player.AddComponent<Rigidbody>();
         var avatar = player.AddComponent<PlayerAvatar>();
         var grabber = player.AddComponent<PhysGrabber>();

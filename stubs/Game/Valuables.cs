@@ -10,6 +10,7 @@ public class ValuableObject : MonoBehaviour
     internal float valueMin, valueMax;
     private float dollarValueCurrent;
     private bool dollarValueSet;
+    internal float DollarValue => dollarValueCurrent; // stand-in: what the round's haul counts
 
     private void Start()
     {
