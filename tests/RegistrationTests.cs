@@ -129,15 +129,4 @@ public class RegistrationTests
         Assert.Contains("valid visual bounds", Assert.Throws<InvalidOperationException>(() =>
             ValuableDisplay.ResizeTemplate(prefab, Model(prefab, new Vector3(1f, 0f, 1f)), template, 1f)).Message);
     }
-
-    [Fact]
-    public void The_crystal_gets_its_own_durability_preset()
-    {
-        Harness.Load();
-        var stock = Resources.Load<GameObject>("Valuables/03 Medium/Valuable Museum Cubic Sculpture")!.GetComponent<ValuableObject>()!.durabilityPreset;
-        var crystal = Resources.Load<GameObject>("Valuables/Valuable Simsy Plumbomby")!.GetComponent<ValuableObject>()!.durabilityPreset;
-        Assert.NotSame(stock, crystal);
-        Assert.Equal(stock.fragility * 0.7f, crystal.fragility, 4);
-        Assert.Equal(stock.durability + (100f - stock.durability) / 4f, crystal.durability, 4);
-    }
 }

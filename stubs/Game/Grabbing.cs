@@ -39,13 +39,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public UnityEvent onAllImpacts = new();
     public UnityEvent onDestroy = new();
 
-    // Listeners are added at run time, so every copy starts with its own empty events.
-    protected internal override void OnCopied(Object source)
-    {
-        onAllImpacts = new UnityEvent();
-        onDestroy = new UnityEvent();
-    }
-
     // Stand-in: the valuable hits something.
     public void Impact() => onAllImpacts?.Invoke();
 
