@@ -37,7 +37,6 @@ public class PrefabRef
 {
     internal PrefabRef(string path) => ResourcePath = path;
     public string ResourcePath { get; }
-    internal GameObject Prefab => Resources.Load<GameObject>(ResourcePath);
 }
 
 public class LevelValuables : ScriptableObject

@@ -21,7 +21,6 @@ namespace UnityEngine
             get => this is Component { gameObject: { } go } ? go.name_ : name_;
             set { if (this is Component { gameObject: { } go }) go.name_ = value; else name_ = value; }
         }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         protected internal virtual void OnCopied(Object source) { }
 
@@ -224,11 +223,6 @@ namespace UnityEngine
             co.Advance();
             return co;
         }
-        public void StopCoroutine(Coroutine routine) => routine.done = true;
-        public void StopAllCoroutines()
-        {
-            foreach (var co in StandIn.coroutines.Where(c => c.owner == this)) co.done = true;
-        }
     }
 
     public sealed class Transform : Component, IEnumerable
@@ -242,12 +236,9 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPosition_; set => localPosition_ = value; }
         public Quaternion localRotation { get => localRotation_; set => localRotation_ = value; }
         public Vector3 localScale { get => localScale_; set => localScale_ = value; }
-        public Vector3 localEulerAngles { get => localRotation_.eulerAngles; set => localRotation_ = Quaternion.Euler(value); }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Transform? parent { get => parent_; set => SetParent(value, true); }
         public Transform root => parent_ is null ? this : parent_.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 position
@@ -292,7 +283,6 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(localRotation_) * inParent, localScale_);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static Vector3 Divide(Vector3 a, Vector3 b) => new(a.x / b.x, a.y / b.y, a.z / b.z);
 
         public Matrix4x4 localToWorldMatrix
@@ -304,8 +294,6 @@ namespace UnityEngine
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
         public void SetParent(Transform? parent) => SetParent(parent, true);
         public void SetParent(Transform? parent, bool worldPositionStays)
@@ -363,7 +351,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -442,7 +429,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception ex) => Console.WriteLine(ex);
     }
@@ -452,12 +438,10 @@ namespace UnityEngine
         internal static int frames;
         internal static double now;
         public static float deltaTime => StandIn.FrameStep;
-        public static float fixedDeltaTime => StandIn.FrameStep;
         public static float time => (float)now;
         public static double timeAsDouble => now;
         public static float fixedTime => (float)now;
         public static float unscaledTime => (float)now;
-        public static float unscaledDeltaTime => StandIn.FrameStep;
         public static float realtimeSinceStartup => (float)now;
         public static int frameCount => frames;
     }
@@ -505,7 +489,6 @@ namespace UnityEngine
         internal static readonly List<(Object obj, float time)> pendingDestroys = new();
         internal static readonly List<(string scene, AsyncOperation op)> pendingLoads = new();
         private static readonly Dictionary<(Type, string), MethodInfo?> methods = new();
-        public static int? QuitCode => Application.quitCode;
 
         public static void Reset()
         {
@@ -789,7 +772,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke()
         {
             foreach (var call in listeners.ToArray()) call();

@@ -224,9 +224,6 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p) / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
         public Matrix4x4 inverse
         {
             get
@@ -264,7 +261,6 @@ namespace UnityEngine
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
         public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
-        public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         public override string ToString() => ToString(null, null);
         public string ToString(string? format) => ToString(format, null);
         public string ToString(string? format, IFormatProvider? p) => $"Center: {center.ToString(format, p)}, Extents: {extents.ToString(format, p)}";
@@ -274,10 +270,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
     }
 
     public struct Color
@@ -349,7 +341,6 @@ namespace UnityEngine
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
         public static float MoveTowards(float current, float target, float maxDelta) => MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
     }
 
     public static class Random
@@ -363,7 +354,6 @@ namespace UnityEngine
         {
             get { float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), s = MathF.Sqrt(1f - z * z); return new(s * MathF.Cos(a), s * MathF.Sin(a), z); }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
     }
 
     public struct Keyframe

@@ -55,7 +55,6 @@ namespace UnityEngine
     {
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 linearVelocity { get; set; }

@@ -247,7 +247,6 @@ namespace UnityEngine
 
         public bool ignoreMipmapLimit { get; set; }
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         // Copies the part of RenderTexture.active that lies inside source (and inside both textures) to (destX, destY).
