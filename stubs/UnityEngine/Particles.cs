@@ -269,7 +269,7 @@ namespace UnityEngine
                 p.velocity += fall;
                 var from = p.position;
                 p.position += p.velocity * dt;
-                if (!collide || !Physics.SegmentHit(from, p.position, collidesWith, out var hit)) continue;
+                if (!collide || !Physics.Linecast(from, p.position, out var hit, collidesWith, QueryTriggerInteraction.Ignore)) continue;
                 if (sendCollisionMessages)
                     collisions.Add((hit.collider.gameObject, new ParticleCollisionEvent { intersection = hit.point, normal = hit.normal }));
                 float loss = lifetimeLoss.constant;

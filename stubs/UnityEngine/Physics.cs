@@ -83,10 +83,6 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Cast(start, (end - start).normalized, (end - start).magnitude, layerMask, queryTriggerInteraction != QueryTriggerInteraction.Ignore, out hitInfo);
 
-        // For the particle stand-in: Linecast that ignores triggers.
-        internal static bool SegmentHit(Vector3 from, Vector3 to, int layerMask, out RaycastHit hit)
-            => Cast(from, (to - from).normalized, (to - from).magnitude, layerMask, false, out hit);
-
         public static void IgnoreCollision(Collider collider1, Collider collider2) { }
         public static void SyncTransforms() { }
 
@@ -145,17 +141,17 @@ namespace UnityEngine.AI
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
-    // The level is one flat floor at FloorHeight: every point above or below it within reach samples onto it, and nothing blocks a path.
+    // The level is one flat floor at y = 0 (the stand-in level's floor top): every point above or below it within reach
+    // samples onto it, and nothing blocks a path.
     public static class NavMesh
     {
         public const int AllAreas = -1;
-        internal static float FloorHeight;
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            if (Mathf.Abs(sourcePosition.y - FloorHeight) > maxDistance) return false;
-            hit.position = new Vector3(sourcePosition.x, FloorHeight, sourcePosition.z);
+            if (Mathf.Abs(sourcePosition.y) > maxDistance) return false;
+            hit.position = new Vector3(sourcePosition.x, 0f, sourcePosition.z);
             return true;
         }
 
