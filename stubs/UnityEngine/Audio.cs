@@ -57,7 +57,6 @@ namespace UnityEngine
         }
         public bool isPlaying => playing || oneShots.Count > 0;
         public int timeSamples { get => (int)position; set => position = Math.Max(0, value); }
-        public float time { get => clip_ != null ? (float)(position / clip_.frequency) : 0f; set => position = clip_ != null ? Math.Max(0, value) * clip_.frequency : 0; }
 
         public void Play()
         {
