@@ -54,9 +54,10 @@ public static class StandInGame
         var level = ScriptableObject.CreateInstance<Level>();
         level.name = "Level - Stand-in";
         level.ValuablePresets.Add(ValuablePresets.GenericValuablePreset);
-        level.ValuablePresets.Add(Preset("Valuables - Stand-in"));
+        var vanilla = Preset("Valuables - Stand-in");
+        level.ValuablePresets.Add(vanilla);
         foreach (var template in Templates)
-            Preset("Valuables - Stand-in").For(template.Volume).Add(new PrefabRef(template.Path));
+            vanilla.For(template.Volume).Add(new PrefabRef(template.Path));
 
         // The game's managers and the local player outlive scene loads; the menu scene opens at once.
         var game = new GameObject("Game");

@@ -75,12 +75,9 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name, params Type[] components) : this(name, true)
         {
-            this.name = name;
-            live.Add(this);
-            var t = new Transform();
-            Attach(t);
+            Attach(new Transform());
             active = true;
             foreach (var type in components) AddComponent(type);
         }
@@ -366,7 +363,7 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        // Runs until the next wait; `endOfFrame` is true when called from the end-of-frame step.
+        // Runs until the next wait; a WaitForEndOfFrame leaves it for the end-of-frame step.
         internal void Advance()
         {
             if (done) return;

@@ -109,21 +109,20 @@ namespace UnityEngine
             Vector3 min = box.min, max = box.max;
             for (int axis = 0; axis < 3; axis++)
             {
-                float o = Axis(origin, axis), d = Axis(direction, axis), lo = Axis(min, axis), hi = Axis(max, axis);
+                float o = origin[axis], d = direction[axis], lo = min[axis], hi = max[axis];
                 if (d == 0f) { if (o < lo || o > hi) return false; continue; }
                 float t0 = (lo - o) / d, t1 = (hi - o) / d;
                 if (t0 > t1) (t0, t1) = (t1, t0);
                 if (t0 > enter)
                 {
                     enter = t0;
-                    normal = axis == 0 ? new Vector3(-Mathf.Sign(d), 0f, 0f) : axis == 1 ? new Vector3(0f, -Mathf.Sign(d), 0f) : new Vector3(0f, 0f, -Mathf.Sign(d));
+                    normal = Vector3.zero;
+                    normal[axis] = -Mathf.Sign(d);
                 }
                 exit = Math.Min(exit, t1);
             }
             return enter >= 0f && enter <= exit;
         }
-
-        static float Axis(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
     }
 }
 
