@@ -21,8 +21,9 @@ internal static class ModelPreview {
     internal static bool Requested => Array.IndexOf(Environment.GetCommandLineArgs(), "-pingi-model-preview") >= 0;
 
     internal static void CaptureIfRequested(ValuableObject item, ManualLogSource log) {
-        if (!Requested) return;
         var source = item.transform.Find("Player shell");
+        // Only the CD player has a shell to preview; Edward's probe has none.
+        if (!Requested || source == null) return;
         var stage = new GameObject("Pingi model preview");
         try {
             var shell = UnityEngine.Object.Instantiate(source, stage.transform);

@@ -65,7 +65,8 @@ public class ProbeTests
     [Fact]
     public void Edward_probe_grabs_Edward_from_a_Big_volume_and_extracts_it()
     {
-        var (code, output, logs) = Run(new[] { "-pingi-quota-probe", "-pingi-edward-probe" });
+        // With the model preview asked for too: Edward has no CD player shell to preview.
+        var (code, output, logs) = Run(new[] { "-pingi-quota-probe", "-pingi-edward-probe", "-pingi-model-preview" });
         Assert.Equal(0, code);
         Assert.Contains("category Big, active=True.", output);
         Assert.Contains("Probe PASS: native grab and release of Edward plush.", output);
