@@ -277,8 +277,8 @@ internal static class WelvodorStandee
         // Triangles 0-1-2 and 3-4-5 are the two side profiles, and the other six close the three
         // strips between them.
         int[] t = {
-            0, 2, 1, 3, 4, 5, 1, 2, 5, 1, 5, 4,
-            0, 3, 5, 0, 5, 2, 0, 1, 4, 0, 4, 3,
+            0, 1, 2, 3, 5, 4, 1, 5, 2, 1, 4, 5,
+            0, 5, 3, 0, 2, 5, 0, 4, 1, 0, 3, 4,
         };
         Mesh mesh = new() { name = "Folded cardboard support", vertices = v, triangles = t };
         mesh.RecalculateNormals();

@@ -177,6 +177,12 @@ public class InPlayTests
         standee.transform.rotation = tilted;
         StandIn.Step();
         Assert.True(Quaternion.Angle(standee.transform.rotation, tilted) < 0.01f);
+        // The rear brace is a closed wedge whose every face winds outward, so none of it is culled from outside.
+        var brace = standee.GetComponentsInChildren<MeshFilter>(true).First(part => part.gameObject.name == "Fold-out support").sharedMesh;
+        var (v, t) = (brace.vertices, brace.triangles);
+        var centre = v.Aggregate(Vector3.zero, (sum, p) => sum + p) / v.Length;
+        for (int i = 0; i < t.Length; i += 3)
+            Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), v[t[i]] - centre) > 0f, $"face {i / 3}");
     }
 
     [Fact]
