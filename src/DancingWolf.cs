@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 namespace ValsaFen{internal static class DancingWolf{internal const string LeftArm="Wolf left arm",RightArm="Wolf right arm",LeftLeg="Wolf left leg",RightLeg="Wolf right leg",Tail="Wolf tail";internal static Vector3 Shoulder(int side)=>new(side*.131f,.692f,.019f);internal static Vector3 Hip(int side)=>new(side*.088f,.441f,.009f);
 /// <summary>

@@ -1,15 +1,6 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Photon.Pun;
-using REPOLib.Modules;
 using System;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Networking;
-using Random = UnityEngine.Random;
 
 namespace ValsaFen;
 

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
-using Photon.Pun;
 using UnityEngine;
 
 namespace ValsaFen

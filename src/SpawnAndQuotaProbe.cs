@@ -1,6 +1,5 @@
 using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
 using REPOLib.Modules;
 using System;
 using System.Collections;

@@ -1,15 +1,10 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.Networking;
-using BepInEx;
 using Photon.Pun;
 using HarmonyLib;
-using REPOLib.Modules;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
-using Random = System.Random;
 
 namespace ValsaFen;
 

@@ -2,18 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Linq;
-using System.Linq.Expressions;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Audio;
-using UnityEngine.Networking;
 using Photon.Pun;
-using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using REPOLib.Modules;
 using View = Photon.Pun.PhotonView;
 
 namespace ValsaFen {

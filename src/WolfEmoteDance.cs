@@ -1,7 +1,6 @@
 namespace ValsaFen;
 
 using System.IO;
-using System.Runtime.InteropServices;
 using UnityEngine;
 
 /// <summary>The wolf's routine, baked once from a 15.7 second authored

@@ -49,9 +49,3 @@ namespace BepInEx.Logging
         public void LogError(object data) => Console.Out.WriteLine($"[Error  :{source}] {data}");
     }
 }
-
-// src has `using BepInEx.Configuration;`; a namespace with no type in it does not exist for another assembly.
-namespace BepInEx.Configuration
-{
-    internal sealed class Placeholder { }
-}
