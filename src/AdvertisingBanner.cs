@@ -45,8 +45,8 @@ internal sealed class AdvertisingBanner : MonoBehaviour
         visual.AddComponent<MeshFilter>().sharedMesh = mesh;
         visual.AddComponent<MeshRenderer>().sharedMaterials =
         [
-            PlayerShell.Surface("Printed matte vinyl", Color.white, GrabGraceSeconds, "ad-banner.png"),
-            PlayerShell.Surface("Plain white vinyl", Color.white, GrabGraceSeconds, null)
+            PlayerShell.Surface("Printed matte vinyl", Color.white, 0.18f, "ad-banner.png"),
+            PlayerShell.Surface("Plain white vinyl", Color.white, 0.18f, null)
         ];
         var bounds = mesh.bounds;
         // Expand grows the total size, so x and y gain 0.005 per side and z gains 0.008 per side.
@@ -145,7 +145,7 @@ internal sealed class AdvertisingBanner : MonoBehaviour
     {
         // A gentle bow along the width plus small side ripples give the flat
         // vinyl some depth without changing its width or height.
-        var centerline = Mathf.Sin(Mathf.PI * u) * (HalfThickness - 0.022f * v);
+        var centerline = Mathf.Sin(Mathf.PI * u) * (0.006f - 0.022f * v);
         // Both sines vanish at u = 0, 0.5 and 1; at u = 0.25 the offset is 0.019.
         var sideProfile = 0.019f * Mathf.Sin(2f * Mathf.PI * u) +
                           0.007f * Mathf.Sin(4f * Mathf.PI * u);

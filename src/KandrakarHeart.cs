@@ -51,7 +51,7 @@ namespace ValsaFen
             // Follows the lid's outer face 0.00015 beyond lidEdge at depth -0.02, with the scroll
             // shape stretched 1.9 times along the lid.
             Scrolls(silver, p => Hinge + Vector3.right * p.x + LidUp * (0.121f + p.y * 1.9f) - LidFace * 0.02015f, LidFace);
-            gem.Ellipsoid(Jewel, Vector3.right, Vector3.up, Vector3.forward, new Vector3(Rim, 0.027f, 0.051f), 32, 16);
+            gem.Ellipsoid(Jewel, Vector3.right, Vector3.up, Vector3.forward, new Vector3(0.052f, 0.027f, 0.051f), 32, 16);
             // About twice the jewel's radii (0.104 by 0.102), so the middle ring hugs its widest
             // part. The top and bottom rings shrink to 0.47 at ±0.026, close to the jewel's 0.027
             // height radius.
@@ -138,7 +138,7 @@ namespace ValsaFen
                 metal.Tube(ribbon, t => 0.0008f + 0.0078f * Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI)), 0.8f), Vector3.up, 8, 0.62f);
             }
             Vector3 bail = Jewel + new Vector3(-0.005f, -0.001f, 0.081f), charm = Jewel + new Vector3(0.005f, -0.021f, -0.081f);
-            metal.Tube(new[] { Jewel + new Vector3(-0.006f, 0.006f, Rim), bail - Vector3.forward * 0.009f }, t => Mathf.Lerp(0.009f, 0.003f, t), Vector3.up, 12, 1f);
+            metal.Tube(new[] { Jewel + new Vector3(-0.006f, 0.006f, 0.052f), bail - Vector3.forward * 0.009f }, t => Mathf.Lerp(0.009f, 0.003f, t), Vector3.up, 12, 1f);
             metal.Loop(bail, Vector3.right, Vector3.forward, 0.011f, 0.012f, 0.0024f, 14, 6);
             metal.Tube(new[] { Jewel + new Vector3(0.008f, 0.004f, -0.051f), charm }, t => Mathf.Lerp(0.008f, 0.0025f, t), Vector3.up, 10, 1f);
             metal.Ellipsoid(charm - Vector3.forward * 0.005f, Vector3.right, Vector3.up, Vector3.forward, new Vector3(0.0067f, 0.0051f, 0.01f), 12, 8);
