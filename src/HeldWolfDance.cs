@@ -73,15 +73,15 @@ internal sealed class HeldWolfDance : MonoBehaviour
                 speaker.clip = song;
                 // The dance loop is 15.68 s; pitch stretches the clip to match, e.g. a 31.36 s
                 // clip plays at pitch 2.
-                speaker.pitch = song.length / 15.68f;
+                speaker.pitch = song.length / WolfEmoteDance.Duration;
                 // A restart resumes at the phase matching heldTime; the sample is clamped below
                 // samples, the last valid position.
-                float startNormalized = Mathf.Repeat(heldTime, 15.68f) / 15.68f;
+                float startNormalized = Mathf.Repeat(heldTime, WolfEmoteDance.Duration) / WolfEmoteDance.Duration;
                 speaker.timeSamples = Mathf.Min((int)(startNormalized * song.samples), song.samples - 1);
                 speaker.Play();
             }
             // While playing, the pose follows the audio position so moves stay on the beat.
-            if (speaker.isPlaying) poseTime = speaker.timeSamples * (15.68f / song.samples);
+            if (speaker.isPlaying) poseTime = speaker.timeSamples * (WolfEmoteDance.Duration / song.samples);
         }
 
         // Dance blends in over 0.08 s.

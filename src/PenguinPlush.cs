@@ -272,7 +272,7 @@ namespace ValsaFen
                                     Patch(p.x, p.y - 0.463f, 0.304f, 0.151f));
             // frontness is 0 at or behind the head centre (z = 0.035) and 1 from z = 0.1. This
             // keeps the white face and features off the back of the head.
-            float frontness = Mathf.Clamp01((p.z - 0.035f) / 0.065f);
+            float frontness = Mathf.Clamp01((p.z - HeadCenter.z) / 0.065f);
             Color32 result = Blend(blue ? Blue : Pink, blue ? CoolIvory : Ivory, white * frontness);
             if (blue) return result;
             // Pink cheeks and stitched closed eyes.
@@ -293,7 +293,7 @@ namespace ValsaFen
             float t = (p.y - 0.514f) / 0.069f, halfWidth = 0.023f + 0.071f * Mathf.Clamp01(t);
             float center = Patch(p.x, p.y - 0.526f, 0.027f, 0.018f);
             // Only the part of the beak in front of its centre (z > 0.292) shows the mouth.
-            float visible = Mathf.Clamp01((p.z - 0.292f) / 0.035f) * Mathf.Clamp01(t * 12f)
+            float visible = Mathf.Clamp01((p.z - BeakCenter.z) / 0.035f) * Mathf.Clamp01(t * 12f)
                           * Mathf.Clamp01((1f - t) * 12f) * Mathf.Clamp01((halfWidth - Mathf.Abs(p.x)) / 0.006f);
             Color32 mouth = Blend(new Color32(0x5f, 0x20, 0x23, 0xff), new Color32(0xd3, 0x4e, 0x4b, 0xff),
                                   center);
@@ -304,7 +304,7 @@ namespace ValsaFen
         {
             // The belly starts at the body's centre depth (z = -0.018) and is fully ivory 0.07 in
             // front of it.
-            float front = Mathf.Clamp01((p.z + 0.018f) / 0.070f);
+            float front = Mathf.Clamp01((p.z - BodyCenter.z) / 0.070f);
             return Blend(blue ? Blue : Pink, blue ? CoolIvory : Ivory, front * Patch(p.x, p.y - 0.28f, 0.136f, 0.176f));
         }
 

@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 
 namespace ValsaFen;
 
-[BepInPlugin("ValsaFen.Valuables", "ValsaFen", "0.31.7")]
+[BepInPlugin("ValsaFen.Valuables", "ValsaFen", Version)]
 [BepInDependency("REPOLib", "4.5.1")]
 public sealed class Plugin : BaseUnityPlugin
 {

@@ -8,11 +8,11 @@ using UnityEngine;
 internal static class WolfEmoteDance
 {
     /// <summary>
-    /// Duration equals 392 frames at 25 frames per second. WolfMotionTrack.Frame repeats 15.68 and
-    /// 25 literally, so change them together or the two tracks drift apart.
+    /// Duration equals 392 frames at 25 frames per second. WolfMotionTrack.Frame reads both, so
+    /// the paw track stays in step with the poses.
     /// </summary>
     internal const float Duration = 15.68f;
-    private const int SourceFramesPerSecond = 25;
+    internal const int SourceFramesPerSecond = 25;
 
     /// <summary>
     /// Each key is 5 source frames after the previous one. Sample depends on that spacing, so
@@ -234,7 +234,7 @@ internal static class WolfMotionTrack
 
         internal Frame(float elapsed)
         {
-            float position = Mathf.Repeat(elapsed, 15.68f) * 25f;
+            float position = Mathf.Repeat(elapsed, WolfEmoteDance.Duration) * WolfEmoteDance.SourceFramesPerSecond;
             // The clamp keeps a position within rounding of 392 inside the 392-frame array.
             int index = Mathf.Min(FrameCount - 1, (int)position);
             current = index * ValuesPerFrame;
