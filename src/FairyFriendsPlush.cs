@@ -15,10 +15,7 @@ namespace ValsaFen
         private static Transform BuildVisual(Transform parent, ValuableHitboxes hitboxes, string collection, string id, bool longBody)
         {
             var code = collection + '.' + id;
-            var read = ImportedMesh.Read("Fairy Friends " + id, code + ".mesh");
-            var mesh = read.Item1;
-            var vertices = read.Item2;
-            var triangles = read.Item3;
+            var (mesh, vertices, triangles) = ImportedMesh.Read("Fairy Friends " + id, code + ".mesh");
             if (longBody) ShapeSalem(mesh, vertices, triangles);
             // The reshape changed positions and normals, and the normal map needs tangents that
             // match them.

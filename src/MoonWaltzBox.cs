@@ -54,7 +54,7 @@ namespace ValsaFen
             // The top ring is deeper than the case (0.249 against 0.242) and reaches 0.107, so it
             // also covers the lid's front overhang and its height above the rim (0.083 + 0.022).
             hitboxes.Rings(new[] { bottom, foot, Ring(Width, 0.249f, Rim + 0.024f) });
-            HeldMoonWaltz.Attach(((Component)parent).gameObject, lid, waltz, leftStep.Item1, leftStep.Item2);
+            HeldMoonWaltz.Attach(parent.gameObject, lid, waltz, leftStep.Item1, leftStep.Item2);
             return root;
         }
 
@@ -342,7 +342,7 @@ namespace ValsaFen
         private static Transform Part(Transform parent, string name, Vector3 offset = default, float yaw = 0f)
         {
             // The part takes the parent's layer instead of the default layer 0.
-            var part = new GameObject(name) { layer = ((Component)parent).gameObject.layer }.transform;
+            var part = new GameObject(name) { layer = parent.gameObject.layer }.transform;
             // Passing false keeps the offset and yaw local, whatever the parent's transform is.
             part.SetParent(parent, false);
             part.localPosition = offset;

@@ -49,10 +49,9 @@ namespace ValsaFen {
 			// edge (1.12).
 			Vector2[] lower = Array.ConvertAll(Heart, point => point * 1.063f + pendant);
 			for (int i = 0; i < 42; i++) {
-				Vector2 tangent;
 				// The half-step offset centres each of the 42 stones in its own slot along the
 				// outline.
-				Vector2 center = SampleClosed(lower, (i + 0.5f) / 42f, out tangent);
+				Vector2 center = SampleClosed(lower, (i + 0.5f) / 42f, out _);
 				Gem(lowerFacets, Circle(6, 0.0102f), center, 0f, 1f, 0.016f, 0.031f);
 			}
 
