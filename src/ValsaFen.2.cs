@@ -171,10 +171,10 @@ internal sealed class ValuableHitboxes(GameObject prefab)
     {
         // Vertices are stored ring by ring, sides per ring, and neighbouring pieces share their
         // boundary ring. Five rings with three per piece give pieces of rings 0-3 and 3-4.
-        int rings = vertices.Length / sides - 1;
-        for (int ring = 0; ring < rings; ring += ringsPerPiece)
+        int lastRing = vertices.Length / sides - 1;
+        for (int ring = 0; ring < lastRing; ring += ringsPerPiece)
         {
-            int last = Math.Min(ring + ringsPerPiece, rings);
+            int last = Math.Min(ring + ringsPerPiece, lastRing);
             Vector3[][] piece = new Vector3[last - ring + 1][];
             for (int i = ring; i <= last; i++)
             {
@@ -469,8 +469,8 @@ internal sealed class SpillableTea : MonoBehaviour
             // the pour direction.
             if (down.sqrMagnitude < 0.001f) down = cup.forward;
             // Distance to the rim in world units, so the spout follows the cup's scale.
-            float outside = cup.TransformVector(Vector3.right * 0.365f).magnitude;
-            Vector3 outlet = cup.TransformPoint(new Vector3(0, 0.85f, 0)) + down * outside;
+            float rimDistance = cup.TransformVector(Vector3.right * 0.365f).magnitude;
+            Vector3 outlet = cup.TransformPoint(new Vector3(0, 0.85f, 0)) + down * rimDistance;
             // Points the droplet cone down and slightly outward from the cup.
             Vector3 sheetDown = Vector3.down + down * 0.53f;
             droplets.transform.SetPositionAndRotation(outlet,

@@ -88,9 +88,9 @@ internal static class ModelPreview {
 
     private static string Output(string view) {
         var args = Environment.GetCommandLineArgs();
-        int log = Array.IndexOf(args, "-logFile");
+        int logFileIndex = Array.IndexOf(args, "-logFile");
         // The PNGs are written next to the file given after -logFile.
-        return Path.Combine(Path.GetDirectoryName(args[log + 1])!, "valsafen-0.31.7-" + view + ".png");
+        return Path.Combine(Path.GetDirectoryName(args[logFileIndex + 1])!, "valsafen-" + Plugin.Version + "-" + view + ".png");
     }
 
     private static void Light(Transform stage, int layer, Vector3 euler, Color color, float intensity) {
@@ -342,13 +342,13 @@ internal sealed class MoonPrismOrbs : MonoBehaviour {
             // speed rises from 1.65 to 2.3.
             float a = i / (OrbCount - 1f);
             float orbAngle = angle + Mathf.Lerp(-FanHalfAngle, FanHalfAngle, a);
-            Vector3 out_ = new Vector3(Mathf.Cos(orbAngle), 0f, Mathf.Sin(orbAngle));
+            Vector3 outward = new Vector3(Mathf.Cos(orbAngle), 0f, Mathf.Sin(orbAngle));
             // Upward speed is 1.94 at both edges and about 2.34 for the two middle orbs (a = 0.4
             // or 0.6), so the fan arcs highest in the centre.
-            float peakHeight = 1.94f + 0.42f * Mathf.Sin(a * Mathf.PI);
+            float upwardSpeed = 1.94f + 0.42f * Mathf.Sin(a * Mathf.PI);
             var emit = new ParticleSystem.EmitParams {
-                position = center + out_ * 0.23f + Vector3.up * 0.11f,
-                velocity = out_ * Mathf.Lerp(1.65f, 2.3f, a) + Vector3.up * peakHeight,
+                position = center + outward * 0.23f + Vector3.up * 0.11f,
+                velocity = outward * Mathf.Lerp(1.65f, 2.3f, a) + Vector3.up * upwardSpeed,
                 startLifetime = 1.24f + 0.1f * (i % 3), startSize = 0.22f + 0.02f * (i % 3)
             };
             // Orbs rotate over the three emitters, two per shake each. With maxParticles 8, one
