@@ -20,24 +20,24 @@ namespace ValsaFen
             GameObject root = new GameObject("Heart of Kandrakar jewelry box") { layer = parent.gameObject.layer };
             root.transform.SetParent(parent, false);
             hitboxes?.AttachTo(root.transform);
-            Surface velvet = new Surface(), metal = new Surface(), silver = new Surface(), gold = new Surface(), gem = new Surface();
+            Surface lacquer = new Surface(), metal = new Surface(), silver = new Surface(), velvet = new Surface(), gem = new Surface();
             Vector2[] wall = Octagon(Width, Depth, Cut);
             Vector3[] foot = Map(Octagon(0.28f, 0.236f, 0.021f), p => Flat(p, 0f)), feltRim = Map(wall, p => Flat(p, 0.005f)),
                 box = Map(wall, p => Flat(p, 0.048f)),
                 groove = Map(Octagon(0.283f, 0.239f, Cut), p => Flat(p, Rim)), grooveInner = Map(Octagon(0.278f, 0.234f, Cut), p => Flat(p, Rim)),
                 liner = Map(Octagon(0.265f, 0.221f, Cut), p => Flat(p, Rim)), liningEdge = Map(Octagon(0.26f, 0.216f, Cut), p => Flat(p, 0.027f));
-            velvet.Cap(foot, -Vector3.up); velvet.Band(foot, feltRim, Vector3.zero); velvet.Band(feltRim, box, Vector3.zero);
+            lacquer.Cap(foot, -Vector3.up); lacquer.Band(foot, feltRim, Vector3.zero); lacquer.Band(feltRim, box, Vector3.zero);
             silver.Band(box, groove, Vector3.up); silver.Band(groove, grooveInner, Vector3.up);
-            velvet.Band(grooveInner, liner, Vector3.up); gold.Band(liner, liningEdge, Vector3.zero); gold.Cap(liningEdge, Vector3.up);
+            lacquer.Band(grooveInner, liner, Vector3.up); velvet.Band(liner, liningEdge, Vector3.zero); velvet.Cap(liningEdge, Vector3.up);
             hitboxes?.Rings(foot, feltRim, box, groove);
 
             Vector2[] lidWall = Octagon(0.288f, LidLength, Cut), lidGroove = Octagon(0.278f, 0.228f, Cut), lidLiner = Octagon(0.262f, 0.212f, Cut);
-            Vector3[] lidEdge = Ring(lidGroove, -0.02f), hingeRibs = Ring(lidWall, -0.016f), jewelerRibs = Ring(lidWall, -0.004f),
+            Vector3[] lidEdge = Ring(lidGroove, -0.02f), lidWallOuter = Ring(lidWall, -0.016f), lidWallInner = Ring(lidWall, -0.004f),
                 innerGroove = Ring(lidGroove, 0f), flatLiner = Ring(lidLiner, 0f), liningRing = Ring(lidLiner, -0.007f);
-            velvet.Cap(lidEdge, -LidFace); velvet.Band(lidEdge, hingeRibs, -LidFace);
-            velvet.Band(hingeRibs, jewelerRibs, Vector3.zero); silver.Band(jewelerRibs, innerGroove, LidFace);
-            velvet.Band(innerGroove, flatLiner, LidFace); gold.Band(flatLiner, liningRing, Vector3.zero); gold.Cap(liningRing, LidFace);
-            hitboxes?.Rings(lidEdge, hingeRibs, jewelerRibs, innerGroove);
+            lacquer.Cap(lidEdge, -LidFace); lacquer.Band(lidEdge, lidWallOuter, -LidFace);
+            lacquer.Band(lidWallOuter, lidWallInner, Vector3.zero); silver.Band(lidWallInner, innerGroove, LidFace);
+            lacquer.Band(innerGroove, flatLiner, LidFace); velvet.Band(flatLiner, liningRing, Vector3.zero); velvet.Cap(liningRing, LidFace);
+            hitboxes?.Rings(lidEdge, lidWallOuter, lidWallInner, innerGroove);
             for (int side = -1; side <= 1; side += 2)
             {
                 // Puts a 0.028-long knuckle on each side, with x from -0.096 to -0.068 and from
@@ -45,7 +45,7 @@ namespace ValsaFen
                 Vector3 a = Hinge + Vector3.right * (side * 0.082f - 0.014f), b = a + Vector3.right * 0.028f;
                 silver.Tube(new[] { a, b }, _ => 0.006f, Vector3.up, 10, 1f);
             }
-            Cushion(gold);
+            Cushion(velvet);
             // z = -0.12315 is 0.00015 in front of the front wall at -Depth / 2 = -0.123.
             Scrolls(silver, p => new Vector3(p.x, 0.026f + p.y, -0.12315f), Vector3.forward);
             // Follows the lid's outer face 0.00015 beyond lidEdge at depth -0.02, with the scroll
@@ -56,12 +56,12 @@ namespace ValsaFen
             // part. The top and bottom rings shrink to 0.47 at ±0.026, close to the jewel's 0.027
             // height radius.
             Vector3[] stoneOutline = Map(Octagon(0.103f, 0.101f, 0.026f), p => Flat(p, 0f) + Jewel);
-            hitboxes?.Rings(stoneRing(stoneOutline, -0.026f, 0.47f), stoneRing(stoneOutline, 0f, 1f), stoneRing(stoneOutline, 0.026f, 0.47f));
+            hitboxes?.Rings(StoneRing(stoneOutline, -0.026f, 0.47f), StoneRing(stoneOutline, 0f, 1f), StoneRing(stoneOutline, 0.026f, 0.47f));
             Pendant(metal); Chain(metal);
 
-            velvet.Add(root.transform, "Midnight blue lacquer", new Color32(36, 43, 77, 255), 0.65f);
+            lacquer.Add(root.transform, "Midnight blue lacquer", new Color32(36, 43, 77, 255), 0.65f);
             silver.Add(root.transform, "Silver trim and filigree", new Color32(168, 159, 170, 255), 0.64f, 0.61f);
-            gold.Add(root.transform, "Wine-red velvet", Color.white, 0.23f, 0f, default, VelvetTexture());
+            velvet.Add(root.transform, "Wine-red velvet", Color.white, 0.23f, 0f, default, VelvetTexture());
             metal.Add(root.transform, "Polished silver pendant and chain", new Color32(200, 211, 228, 255), 0.84f, 0.72f);
             gem.Add(root.transform, "Luminous raspberry quartz", new Color32(235, 23, 121, 255), 0.88f,
                 0f, new Color(.69f, .012f, .16f), QuartzTexture());
@@ -162,7 +162,7 @@ namespace ValsaFen
                 Vector3 a = path[seg - 1], b = path[seg], point = Vector3.Lerp(a, b, (s - cumulative[seg - 1]) / (cumulative[seg] - cumulative[seg - 1]));
                 // Within 0.018 of either end the link blends to start's height, so both chain ends
                 // meet the bail. Elsewhere it rests 0.0032 above the cushion.
-                float sides = Mathf.Min(s, length - s), nearJewel = Mathf.Clamp01((0.018f - sides) / 0.018f);
+                float endDistance = Mathf.Min(s, length - s), nearJewel = Mathf.Clamp01((0.018f - endDistance) / 0.018f);
                 point.y = Mathf.Lerp(CushionHeight(point.x, point.z) + 0.0032f, start.y, nearJewel);
                 // Neighboring links alternate between 23° and 73° so they read as interlocked
                 // rather than stacked.
@@ -228,7 +228,7 @@ namespace ValsaFen
         }
         internal static Vector3[] Ring(Vector2[] outline, float depth)
             => Map(outline, p => Hinge + Vector3.right * p.x + LidUp * (p.y + .119f) + LidFace * depth);
-        private static Vector3[] stoneRing(Vector3[] outline, float y, float scale)
+        private static Vector3[] StoneRing(Vector3[] outline, float y, float scale)
         {
             return Array.ConvertAll(outline, p => Jewel + (p - Jewel) * scale + Vector3.up * y);
         }
