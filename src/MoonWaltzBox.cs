@@ -48,13 +48,13 @@ namespace ValsaFen
             BuildLake(root);
             var waltz = Part(root, "Waltzing pair", new Vector3(0f, 0.045f, -0.012f));
             BuildQueen(Part(waltz, "Neo-Queen Serenity", Vector3.left * 0.028f, -90f));
-            var right = Part(waltz, "Prince Endymion", Vector3.right * 0.028f, 90f);
-            var leftStep = BuildPrince(right);
+            var prince = Part(waltz, "Prince Endymion", Vector3.right * 0.028f, 90f);
+            var steps = BuildPrince(prince);
             hitboxes.AttachTo(root);
             // The top ring is deeper than the case (0.249 against 0.242) and reaches 0.107, so it
             // also covers the lid's front overhang and its height above the rim (0.083 + 0.022).
             hitboxes.Rings(new[] { bottom, foot, Ring(Width, 0.249f, Rim + 0.024f) });
-            HeldMoonWaltz.Attach(parent.gameObject, lid, waltz, leftStep.Item1, leftStep.Item2);
+            HeldMoonWaltz.Attach(parent.gameObject, lid, waltz, steps.Item1, steps.Item2);
             return root;
         }
 
@@ -85,9 +85,9 @@ namespace ValsaFen
             {
                 var angle = i * Mathf.PI / 4f;
                 // Stars sit 0.017 outside the 0.064 circle.
-                var offset = 0.064f + 0.017f;
-                var direction = new Vector3(offset * Mathf.Cos(angle), 0f, offset * Mathf.Sin(angle));
-                Star(paint, sigil + direction, Vector3.right, Vector3.forward, Vector3.up, 0.0048f);
+                var radius = 0.064f + 0.017f;
+                var offset = new Vector3(radius * Mathf.Cos(angle), 0f, radius * Mathf.Sin(angle));
+                Star(paint, sigil + offset, Vector3.right, Vector3.forward, Vector3.up, 0.0048f);
             }
             paint.Add(lid, "Golden crescent and engraved stars", Gold, 0.58f, 0.42f);
             var castle = new KandrakarHeart.Surface();
@@ -116,8 +116,8 @@ namespace ValsaFen
                 var height = 0.100f + (i * 13 % 7) * 0.011f;
                 // The centre tower spans |x| < 0.022 with its tip at 0.159, so stars inside this
                 // box would land on it; stars above 0.164 stay visible over the tip.
-                var tower = Mathf.Abs(x) < 0.030f && height < 0.164f;
-                if (!tower) Star(windows, CastleDecal(x, height, -0.0017f), Vector3.right, Vector3.back, Vector3.down, 0.0024f);
+                var onTower = Mathf.Abs(x) < 0.030f && height < 0.164f;
+                if (!onTower) Star(windows, CastleDecal(x, height, -0.0017f), Vector3.right, Vector3.back, Vector3.down, 0.0024f);
             }
             windows.Add(lid, "Moonlight, palace windows and stars", new Color32(248, 220, 156, 255), 0.45f, 0f, new Color(0.48f, 0.31f, 0.12f));
         }
@@ -166,12 +166,12 @@ namespace ValsaFen
             var face = new KandrakarHeart.Surface();
             var hair = new KandrakarHeart.Surface();
             var eyes = new KandrakarHeart.Surface();
-            var dress = SkirtRing(0.001f, 0.024f, 0.021f);
-            var trim = SkirtRing(0.019f, 0.020f, 0.017f);
-            var hem = SkirtRing(0.052f, 0.009f, 0.008f);
-            gown.Cap(dress, Vector3.down);
-            gown.Band(dress, trim, Vector3.zero);
-            gown.Band(trim, hem, Vector3.zero);
+            var hem = SkirtRing(0.001f, 0.024f, 0.021f);
+            var middle = SkirtRing(0.019f, 0.020f, 0.017f);
+            var waist = SkirtRing(0.052f, 0.009f, 0.008f);
+            gown.Cap(hem, Vector3.down);
+            gown.Band(hem, middle, Vector3.zero);
+            gown.Band(middle, waist, Vector3.zero);
             Oval(gown, 0f, 0.064f, 0.002f, 0.0125f, 0.017f, 0.008f);
             ribbons.Loop(new Vector3(0f, 0.004f, 0.007f), Vector3.right, Vector3.forward, 0.024f, 0.021f, 0.0011f, 24, 5);
             ribbons.Loop(new Vector3(0f, 0.053f, 0.005f), Vector3.right, Vector3.forward, 0.010f, 0.009f, 0.0012f, 16, 5);

@@ -71,15 +71,15 @@ namespace ValsaFen
 
             // A strap around the head, following its surface slightly outside it
             // and dipping a little towards the sides.
-            Vector3 Armature(float u, float v)
+            Vector3 Strap(float u, float v)
             {
                 float around = (u - 0.5f) * 2f * Mathf.PI;
-                Vector3 native = Head(u, Mathf.Lerp(0.586f, 0.657f, v) - 0.019f * Mathf.Sin(around));
-                native.x += 0.011f * Mathf.Sin(around);
-                native.z += 0.011f * Mathf.Cos(around);
-                return native;
+                Vector3 point = Head(u, Mathf.Lerp(0.586f, 0.657f, v) - 0.019f * Mathf.Sin(around));
+                point.x += 0.011f * Mathf.Sin(around);
+                point.z += 0.011f * Mathf.Cos(around);
+                return point;
             }
-            strapMesh.Add(Rings(32, 6, Armature));
+            strapMesh.Add(Rings(32, 6, Strap));
             Vector3 bridge = new Vector3(0f, 0.841f, 0.285f);
             strapMesh.Add(Rings(16, 9, (u, v) => Shape(bridge, new Vector3(0.083f, 0.024f, 0.030f), u, v, 1f, floor: float.NegativeInfinity)));
             hitboxes.Rings(Rings(12, 6, (u, v) => Shape(bridge, new Vector3(0.083f, 0.024f, 0.030f), u, v, 1f, floor: float.NegativeInfinity)));
@@ -247,8 +247,8 @@ namespace ValsaFen
         // A flattened tube from the knot to the tip, widening towards the tip.
         private static void AddTail(Vector3 start, Vector3 end, float width, PlushMesh tailMesh, ValuableHitboxes hitboxes)
         {
-            Vector3 normal = (end - start).normalized;
-            Vector3 across = new Vector3(-normal.y, normal.x, 0f);
+            Vector3 direction = (end - start).normalized;
+            Vector3 across = new Vector3(-direction.y, direction.x, 0f);
             Vector3[][] rings = Rings(12, 9, (u, v) =>
             {
                 float around = u * 2f * Mathf.PI;
