@@ -212,9 +212,9 @@ namespace ValsaFen
                 var b = ((u - a.x) * ac.y - (v - a.y) * ac.x) / determinant;
                 var c = (ab.x * (v - a.y) - ab.y * (u - a.x)) / determinant;
                 if (b < -0.00001f || c < -0.00001f || b + c > 1.00001f) continue;
-                var span = a.z + b * ab.z + c * ac.z;
-                low = Mathf.Min(low, span);
-                high = Mathf.Max(high, span);
+                var depth = a.z + b * ab.z + c * ac.z;
+                low = Mathf.Min(low, depth);
+                high = Mathf.Max(high, depth);
             }
             return new Vector2(low, high);
         }

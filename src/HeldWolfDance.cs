@@ -128,11 +128,11 @@ internal sealed class HeldWolfDance : MonoBehaviour
             shoulder.localRotation = elbow.localRotation = Quaternion.identity;
             return;
         }
-        Vector3 jointTarget = Elbow(side);
-        Quaternion upper = Quaternion.FromToRotation(jointTarget - DancingWolf.Shoulder(side), pose.Elbow);
+        Vector3 elbowRest = Elbow(side);
+        Quaternion upper = Quaternion.FromToRotation(elbowRest - DancingWolf.Shoulder(side), pose.Elbow);
         // The elbow is a child of the shoulder, so the paw direction is taken in the shoulder's
         // rotated space.
-        Quaternion lower = Quaternion.FromToRotation(Hand(side) - jointTarget, Quaternion.Inverse(upper) * pose.Paw);
+        Quaternion lower = Quaternion.FromToRotation(Hand(side) - elbowRest, Quaternion.Inverse(upper) * pose.Paw);
         shoulder.localRotation = Quaternion.Slerp(Quaternion.identity, upper, weight);
         elbow.localRotation = Quaternion.Slerp(Quaternion.identity, lower, weight);
     }
@@ -178,13 +178,13 @@ internal sealed class HeldWolfDance : MonoBehaviour
         // 0.4 off it.
         float rootDistance = (upperLength * upperLength - lowerLength * lowerLength + distance * distance) /
             (2f * distance);
-        Vector3 currentJoint = direction * rootDistance + elbowHint.normalized *
+        Vector3 solvedJoint = direction * rootDistance + elbowHint.normalized *
             Mathf.Sqrt(Mathf.Max(0f, upperLength * upperLength - rootDistance * rootDistance));
-        Vector3 currentEnd = direction * distance - currentJoint;
-        upper.localRotation = Quaternion.FromToRotation(joint0, currentJoint) * parent;
+        Vector3 solvedEnd = direction * distance - solvedJoint;
+        upper.localRotation = Quaternion.FromToRotation(joint0, solvedJoint) * parent;
         // Expressed relative to the new upper rotation, since lower is its child.
         lower.localRotation = Quaternion.Inverse(upper.localRotation) *
-            Quaternion.FromToRotation(end0, currentEnd) * middle;
+            Quaternion.FromToRotation(end0, solvedEnd) * middle;
     }
 
     private static (Transform root, Transform elbow) RigLimb(Transform limb, Vector3 top, Vector3 bend,

@@ -98,10 +98,10 @@ internal static class MidnightMaw
     }
 
     /// <summary>
-    /// Per ring: z along the body, width is the vertical centre, lift the vertical half-extent and
-    /// height the sideways half-extent. Rows must keep rising z, because BodyAt depends on it.
+    /// Per ring: z along the body, the vertical centre, and the sideways and vertical half-extents.
+    /// Rows must keep rising z, because BodyAt depends on it.
     /// </summary>
-    private static readonly (float z, float width, float height, float lift)[] BodyProfile =
+    private static readonly (float z, float centerY, float halfWidth, float halfHeight)[] BodyProfile =
     {
         (-0.674f, 0.215f, 0.068f, 0.055f),
         (-0.591f, 0.205f, 0.115f, 0.091f),
@@ -123,9 +123,9 @@ internal static class MidnightMaw
     {
         var item = BodyProfile[row];
         // Row 7 spans y from 0.029 to 0.699 and x over ±0.447. The 0.021 floor only matters if
-        // width minus lift drops below it.
-        return Circle(sides, angle => new Vector3(-item.height * Mathf.Sin(angle),
-            Mathf.Max(0.021f, item.width - item.lift * Mathf.Cos(angle)), item.z));
+        // the centre minus the half-height drops below it.
+        return Circle(sides, angle => new Vector3(-item.halfWidth * Mathf.Sin(angle),
+            Mathf.Max(0.021f, item.centerY - item.halfHeight * Mathf.Cos(angle)), item.z));
     }
 
     /// <summary>
@@ -235,8 +235,8 @@ internal static class MidnightMaw
                 var taper = (1f - v) * 0.5f;
                 // Lower teeth flip both u and y, a half turn, so their patches keep the same
                 // winding as the upper ones.
-                var varied = (upper ? u : -u) * width * (1f - 0.48f * taper);
-                return new Vector2(along * 0.306f + varied + lean * taper,
+                var sideways = (upper ? u : -u) * width * (1f - 0.48f * taper);
+                return new Vector2(along * 0.306f + sideways + lean * taper,
                     root + length * taper * (upper ? -1f : 1f));
             }
 
@@ -329,7 +329,7 @@ internal static class MidnightMaw
         }
     }
 
-    private static (float width, float height, float lift) BodyAt(float z)
+    private static (float centerY, float halfWidth, float halfHeight) BodyAt(float z)
     {
         // z must lie in (-0.674, 0.645]. At or below the first row, or above the last, the lookup
         // falls outside the array.
@@ -337,25 +337,25 @@ internal static class MidnightMaw
         var a = BodyProfile[i - 1];
         var b = BodyProfile[i];
         var t = (z - a.z) / (b.z - a.z);
-        return (Mathf.Lerp(a.width, b.width, t), Mathf.Lerp(a.height, b.height, t), Mathf.Lerp(a.lift, b.lift, t));
+        return (Mathf.Lerp(a.centerY, b.centerY, t), Mathf.Lerp(a.halfWidth, b.halfWidth, t), Mathf.Lerp(a.halfHeight, b.halfHeight, t));
     }
 
     private static Vector3 BodySide(float z, float y, float lift)
     {
-        var (width, height, normalLift) = BodyAt(z);
+        var (centerY, halfWidth, halfHeight) = BodyAt(z);
         // Solves the ring equation for y and returns the +x side only. lift pushes straight out
         // along x, not along the surface normal.
-        var normalized = (y - width) / normalLift;
-        var side = height * Mathf.Sqrt(Mathf.Max(0f, 1f - normalized * normalized));
+        var normalized = (y - centerY) / halfHeight;
+        var side = halfWidth * Mathf.Sqrt(Mathf.Max(0f, 1f - normalized * normalized));
         return new Vector3(side + lift, y, z);
     }
 
     private static Vector3 BodyDorsal(float x, float z, float lift)
     {
-        var (width, height, normalLift) = BodyAt(z);
+        var (centerY, halfWidth, halfHeight) = BodyAt(z);
         // This is the top of the ring at sideways offset x, with lift added vertically.
-        return new Vector3(x, width + normalLift * Mathf.Sqrt(Mathf.Max(0f, 1f - x * x /
-            (height * height))) + lift, z);
+        return new Vector3(x, centerY + halfHeight * Mathf.Sqrt(Mathf.Max(0f, 1f - x * x /
+            (halfWidth * halfWidth))) + lift, z);
     }
 
     private static Vector3 BodySurface(float u, float v, float lift)
