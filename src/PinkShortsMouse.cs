@@ -37,9 +37,9 @@ internal static class PinkShortsMouse
         var paw = new KandrakarHeart.Surface();
         var nose = new KandrakarHeart.Surface();
         var eyes = new KandrakarHeart.Surface();
+        var whites = new KandrakarHeart.Surface();
         var iris = new KandrakarHeart.Surface();
         var pupil = new KandrakarHeart.Surface();
-        var gloss = new KandrakarHeart.Surface();
         var shine = new KandrakarHeart.Surface();
 
         var whiteFleece = PileTexture("Matted plush nap", (_, _) => new Color32(235, 235, 235, 255));
@@ -56,29 +56,29 @@ internal static class PinkShortsMouse
         {
             // Side 1 takes the first value of each pair and side -1 the second, so the halves are
             // slightly uneven.
-            var top = side > 0;
-            AddStuffed(black, hitboxes, new Vector3(side * (top ? .160f : .151f), top ? .477f : .511f, -.013f), new Vector3(top ? .08f : .078f, top ? .077f : .081f, .03f), side * 11, 26, 14);
-            AddStuffed(black, hitboxes, new Vector3(side * .144f, top ? .248f : .260f, -.006f), new Vector3(.076f, .04f, .041f), side * -18f, 20, 12);
-            AddStuffed(paw, hitboxes, new Vector3(side * .212f, top ? .219f : .231f, .013f), new Vector3(.043f, .034f, .040f), side * -19f, 20, 12);
+            var positiveSide = side > 0;
+            AddStuffed(black, hitboxes, new Vector3(side * (positiveSide ? .160f : .151f), positiveSide ? .477f : .511f, -.013f), new Vector3(positiveSide ? .08f : .078f, positiveSide ? .077f : .081f, .03f), side * 11, 26, 14);
+            AddStuffed(black, hitboxes, new Vector3(side * .144f, positiveSide ? .248f : .260f, -.006f), new Vector3(.076f, .04f, .041f), side * -18f, 20, 12);
+            AddStuffed(paw, hitboxes, new Vector3(side * .212f, positiveSide ? .219f : .231f, .013f), new Vector3(.043f, .034f, .040f), side * -19f, 20, 12);
             // Plain ellipsoids like this one record no hitbox rings.
-            Ellipsoid(paw, new Vector3(side * .190f, top ? .236f : .248f, .036f), new Vector3(.020f, .019f, .021f), 14, 8);
-            AddStuffed(pink, hitboxes, new Vector3(side * .058f, top ? .108f : .101f, .044f), new Vector3(.058f, .057f, .064f), side * -10f, 20, 12);
-            AddStuffed(yellow, hitboxes, new Vector3(side * .071f, top ? .061f : .055f, .078f), new Vector3(.059f, top ? .054f : .055f, .062f), 0f, 22, 12);
+            Ellipsoid(paw, new Vector3(side * .190f, positiveSide ? .236f : .248f, .036f), new Vector3(.020f, .019f, .021f), 14, 8);
+            AddStuffed(pink, hitboxes, new Vector3(side * .058f, positiveSide ? .108f : .101f, .044f), new Vector3(.058f, .057f, .064f), side * -10f, 20, 12);
+            AddStuffed(yellow, hitboxes, new Vector3(side * .071f, positiveSide ? .061f : .055f, .078f), new Vector3(.059f, positiveSide ? .054f : .055f, .062f), 0f, 22, 12);
 
             var x = .037f * side;
-            var y = top ? .423f : .428f;
+            var y = positiveSide ? .423f : .428f;
             // Places the eye on the head ellipsoid's front surface. For x = .037, y = .423: 1 -
             // .085 - .041 = .874, sqrt .935, z = .013 + .091 × .935 ≈ .098. The value under the
             // root must stay non-negative or z becomes NaN.
             var z = Head.z + HeadRadii.z * Mathf.Sqrt(1f - Mathf.Pow(x / HeadRadii.x, 2f) - Mathf.Pow((y - Head.y) / HeadRadii.y, 2f));
             var eye = new Vector3(x, y, z);
             Ellipsoid(eyes, eye, new Vector3(.0194f, .0278f, .0100f), 20, 12);
-            Ellipsoid(iris, eye + Vector3.forward * .0032f, new Vector3(.0177f, .0256f, .0105f), 20, 12);
+            Ellipsoid(whites, eye + Vector3.forward * .0032f, new Vector3(.0177f, .0256f, .0105f), 20, 12);
 
-            var pupilCenter = eye + new Vector3(-.0012f * side, -.0078f, .0114f);
-            Ellipsoid(pupil, pupilCenter, new Vector3(.0119f, .0158f, .0063f), 18, 10);
-            Ellipsoid(gloss, pupilCenter + new Vector3(0, -.002f, .004f), new Vector3(.0086f, .0118f, .0056f), 16, 10);
-            Ellipsoid(shine, pupilCenter + new Vector3(-.0032f, .0052f, .009f), new Vector3(.0031f, .004f, .0017f), 10, 6);
+            var irisCenter = eye + new Vector3(-.0012f * side, -.0078f, .0114f);
+            Ellipsoid(iris, irisCenter, new Vector3(.0119f, .0158f, .0063f), 18, 10);
+            Ellipsoid(pupil, irisCenter + new Vector3(0, -.002f, .004f), new Vector3(.0086f, .0118f, .0056f), 16, 10);
+            Ellipsoid(shine, irisCenter + new Vector3(-.0032f, .0052f, .009f), new Vector3(.0031f, .004f, .0017f), 10, 6);
         }
         Ellipsoid(nose, new Vector3(-.0015f, .367f, .126f), new Vector3(.026f, .024f, .017f), 22, 12);
 
@@ -91,9 +91,9 @@ internal static class PinkShortsMouse
         paw.Add(figure, "Ivory plush mittens", mitten, 0.22f, 0, default, whiteFleece);
         nose.Add(figure, "Charcoal fabric nose", new Color32(78, 77, 78, 255), 0.28f, 0, default, whiteFleece);
         eyes.Add(figure, "Dark eye binding", new Color32(71, 56, 43, 255), 0.31f, 0);
-        iris.Add(figure, "Cream eye whites", new Color32(248, 244, 219, 255), 0.62f, 0);
-        pupil.Add(figure, "Amber-brown irises", new Color32(118, 70, 43, 255), 0.66f, 0);
-        gloss.Add(figure, "Dark glossy pupils", new Color32(25, 24, 28, 255), 0.80f, 0);
+        whites.Add(figure, "Cream eye whites", new Color32(248, 244, 219, 255), 0.62f, 0);
+        iris.Add(figure, "Amber-brown irises", new Color32(118, 70, 43, 255), 0.66f, 0);
+        pupil.Add(figure, "Dark glossy pupils", new Color32(25, 24, 28, 255), 0.80f, 0);
         shine.Add(figure, "Eye catchlights", new Color32(255, 252, 240, 255), 0.65f, 0);
         return figure;
     }
@@ -103,11 +103,11 @@ internal static class PinkShortsMouse
         var vertical = Mathf.PI * v;
         var horizontal = Mathf.PI * 2f * u;
         // Taking the absolute value mirrors one lobe into two, left and right.
-        var cos = Mathf.Abs(Mathf.Cos(horizontal) * Mathf.Sin(vertical));
-        var sin = Mathf.Cos(vertical);
+        var across = Mathf.Abs(Mathf.Cos(horizontal) * Mathf.Sin(vertical));
+        var height = Mathf.Cos(vertical);
         var front = Mathf.Sin(horizontal) * Mathf.Sin(vertical);
-        var ear = Square((cos - .29f) / .45f) + Square((sin - .32f) / .51f);
-        var muzzle = Square(cos / .85f) + Square((sin + .51f) / .49f);
+        var ear = Square((across - .29f) / .45f) + Square((height - .32f) / .51f);
+        var muzzle = Square(across / .85f) + Square((height + .51f) / .49f);
         var edge = Mathf.Min(ear, muzzle);
         // Edges at or below .96 are fully yellow and those at or above 1.04 are fully coal, which
         // gives a soft border.
@@ -115,7 +115,7 @@ internal static class PinkShortsMouse
 
         // The half where front is zero or less is always coal.
         var visibleFace = front <= 0f ? 0f : Mathf.SmoothStep(1f, 0f, outside);
-        var highlight = Mathf.Clamp01((sin + .65f) * .88f);
+        var highlight = Mathf.Clamp01((height + .65f) * .88f);
         var yellowFace = new Color32(255, (byte)Mathf.Lerp(182, 201, highlight), 12, 255);
         return Color.Lerp(Coal, yellowFace, visibleFace);
     }

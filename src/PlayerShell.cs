@@ -396,9 +396,9 @@ internal static class PlayerShell
                 }
                 // Each ring holds 8 vertices, so subtracting 8 reaches the same side on the
                 // previous ring.
-                var previous = sample * 8 + side;
+                var current = sample * 8 + side;
                 var next = sample * 8 + (side + 1) % 8;
-                triangles.AddRange(new[] { previous - 8, next, previous, previous - 8, next - 8, next });
+                triangles.AddRange(new[] { current - 8, next, current, current - 8, next - 8, next });
             }
         }
         return MakeMesh("Headphone cable", vertices, triangles);

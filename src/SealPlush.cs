@@ -11,7 +11,7 @@ namespace ValsaFen
     {
         // Body cross-sections from tail to nose: depth, centre height,
         // half width and half height.
-        private static readonly (float z, float y, float x, float lay)[] BodyProfile =
+        private static readonly (float z, float y, float x, float halfHeight)[] BodyProfile =
         {
             (-.490f,.220f,.078f,.111f),(-.460f,.275f,.245f,.221f),
             (-.390f,.321f,.374f,.292f),(-.280f,.349f,.451f,.331f),
@@ -146,11 +146,11 @@ namespace ValsaFen
                 // the patch rim.
                 var uv = new Vector2((x + .5f) * 2f / 128f - 1f,
                                      (y + .5f) * 2f / 128f - 1f);
-                float a = uv.magnitude;
+                float radius = uv.magnitude;
                 // The glitter band lies between radii of about 0.72 and 0.985. It ramps in over
                 // 0.045 and out over 0.06, and the centre and rim stay near black.
-                float body = Mathf.Clamp01((a - .720f) / .045f) *
-                             Mathf.Clamp01((.985f - a) / .060f);
+                float band = Mathf.Clamp01((radius - .720f) / .045f) *
+                             Mathf.Clamp01((.985f - radius) / .060f);
                 float grain = (float)sampler.NextDouble();
                 // Squaring biases most grains dim. Lift runs from 0.48 to 1.30, and the brightest
                 // blue is 16 + 177 * 1.3, about 246, still within a byte.
@@ -159,9 +159,9 @@ namespace ValsaFen
                 float pinPoint = Mathf.Max(
                     Mathf.Clamp01((.170f - Vector2.Distance(uv, new Vector2(-.26f, .35f))) / .10f),
                     .86f * Mathf.Clamp01((.094f - Vector2.Distance(uv, new Vector2(.50f, .03f))) / .058f));
-                float r = Mathf.Lerp(9f + 43f * body * lift, 253f, pinPoint);
-                float g = Mathf.Lerp(11f + 136f * body * lift, 254f, pinPoint);
-                float b = Mathf.Lerp(16f + 177f * body * lift, 255f, pinPoint);
+                float r = Mathf.Lerp(9f + 43f * band * lift, 253f, pinPoint);
+                float g = Mathf.Lerp(11f + 136f * band * lift, 254f, pinPoint);
+                float b = Mathf.Lerp(16f + 177f * band * lift, 255f, pinPoint);
                 pixels[y * 128 + x] = new Color32((byte)r, (byte)g, (byte)b, 255);
             }
             t.SetPixels32(pixels); t.Apply(true, true); return t;
@@ -193,7 +193,7 @@ namespace ValsaFen
             var r = BodyProfile[row];
             // The bottom is flattened at 0.018; rows 4 and 5 would otherwise reach 0.015.
             return Circle(sides,
-                angle => new Vector3(r.x * Mathf.Sin(angle), Mathf.Max(.018f, r.y - r.lay * Mathf.Cos(angle)), r.z));
+                angle => new Vector3(r.x * Mathf.Sin(angle), Mathf.Max(.018f, r.y - r.halfHeight * Mathf.Cos(angle)), r.z));
         }
 
         private static void AddFlipper(Vector3 center, Vector3 direction, Vector3 radii, ref PlushMesh flippers, ref ValuableHitboxes hitboxes)

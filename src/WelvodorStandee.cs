@@ -33,14 +33,14 @@ internal static class WelvodorStandee
             target.x / template.size.x,
             target.y / template.size.y,
             target.z / template.size.z);
-        const float templateVisualLift = 0.50f * Height;
+        const float visualLift = 0.50f * Height;
         Transform visual = BuildVisual(prefab.transform, hitboxes);
-        Vector3 templateVisualCenter = new(0f, templateVisualLift, (RearFoot + HalfThickness) * 0.5f);
+        Vector3 visualCenter = new(0f, visualLift, (RearFoot + HalfThickness) * 0.5f);
         // The prefab is stretched by factors to fill the template bounds, so the visual gets the
         // inverse scale and ends up at true size.
         visual.localScale = new(1 / factors.x, 1 / factors.y, 1 / factors.z);
         // This puts the visual's own centre, at half height and mid depth, on the template centre.
-        visual.localPosition = template.center - Vector3.Scale(templateVisualCenter, visual.localScale);
+        visual.localPosition = template.center - Vector3.Scale(visualCenter, visual.localScale);
         prefab.transform.localScale = factors;
         Rigidbody body = prefab.GetComponent<Rigidbody>();
         // The mass is capped at 1.8, but a lighter mass is never raised.
@@ -94,9 +94,9 @@ internal static class WelvodorStandee
     }
 
     /// <summary>
-    /// Outline coordinates map to metres centred on x, so fv(0, 1) = (-0.341, 1.9).
+    /// Outline coordinates map to metres centred on x, so ToMetres(0, 1) = (-0.341, 1.9).
     /// </summary>
-    internal static Vector2 fv(float x, float y)
+    internal static Vector2 ToMetres(float x, float y)
     {
         return new(
             (x - 0.5f) * Width,
@@ -239,8 +239,8 @@ internal static class WelvodorStandee
                 // The corners run lower-left, lower-right, upper-right, upper-left and are
                 // extruded through the full board thickness.
                 hitboxes.Prism(new[] {
-                    fv(lower[i], lowerEdge), fv(lower[i + 1], lowerEdge),
-                    fv(upper[i + 1], upperEdge), fv(upper[i], upperEdge),
+                    ToMetres(lower[i], lowerEdge), ToMetres(lower[i + 1], lowerEdge),
+                    ToMetres(upper[i + 1], upperEdge), ToMetres(upper[i], upperEdge),
                 }, -HalfThickness, HalfThickness, false);
             }
         }

@@ -154,14 +154,14 @@ internal static class WolfEmoteDance
         // elapsed 1.24 s gives position 31 and leg 6 (keys 30 and 35), so raw is 0.2.
         float raw = (position - a.SourceFrame) / (b.SourceFrame - a.SourceFrame);
         // Spread, stride and arms ease in and out of each key, while yaw, lean, shift and bob move
-        // linearly. With raw 0.2, body is 0.2² × (3 − 0.4) = 0.104.
-        float body = Mathf.SmoothStep(0f, 1f, raw);
+        // linearly. With raw 0.2, eased is 0.2² × (3 − 0.4) = 0.104.
+        float eased = Mathf.SmoothStep(0f, 1f, raw);
         return new Frame(
             Mathf.Lerp(a.Pose.Yaw, b.Pose.Yaw, raw),   Mathf.Lerp(a.Pose.Lean, b.Pose.Lean, raw),
             Mathf.Lerp(a.Pose.Shift, b.Pose.Shift, raw), Mathf.Lerp(a.Pose.Bob, b.Pose.Bob, raw),
-            Mathf.Lerp(a.Pose.Spread, b.Pose.Spread, body), Mathf.Lerp(a.Pose.Stride, b.Pose.Stride, body),
-            ArmDirections.Lerp(a.Pose.Left, b.Pose.Left, body),
-            ArmDirections.Lerp(a.Pose.Right, b.Pose.Right, body),
+            Mathf.Lerp(a.Pose.Spread, b.Pose.Spread, eased), Mathf.Lerp(a.Pose.Stride, b.Pose.Stride, eased),
+            ArmDirections.Lerp(a.Pose.Left, b.Pose.Left, eased),
+            ArmDirections.Lerp(a.Pose.Right, b.Pose.Right, eased),
             elapsed);
     }
 
