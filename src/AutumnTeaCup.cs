@@ -130,13 +130,13 @@ internal static class AutumnTeaCup
             // 1 at the seam.
             for (var side = 0; side <= Segments; side++)
             {
-                var unitY = side / (float)Segments;
-                var angle = unitY * Mathf.PI * 2f;
+                var u = side / (float)Segments;
+                var angle = u * Mathf.PI * 2f;
                 var radius = profile[row].y;
                 vertices.Add(new Vector3(Mathf.Cos(angle) * radius, profile[row].x,
                     Mathf.Sin(angle) * radius));
                 // 0.85 is the body's top height, so the print spans v 0 to 1 up the body.
-                uv.Add(new Vector2(unitY, profile[row].x / 0.85f));
+                uv.Add(new Vector2(u, profile[row].x / 0.85f));
                 if (row == 0 || side == 0) continue;
                 var currentSide = vertices.Count - 1;
                 // The same side one row down, a stride of Segments+1.
@@ -219,21 +219,21 @@ internal static class AutumnTeaCup
 
     internal static Vector3[] Ring(float y, float radius)
     {
-        var sections = new Vector3[Segments];
+        var points = new Vector3[Segments];
         for (var side = 0; side < Segments; side++)
-            sections[side] = Exterior(side, y, radius);
-        return sections;
+            points[side] = Exterior(side, y, radius);
+        return points;
     }
 
     private static Vector3[] Exterior(float y, float inner, float outer,
-        ref Section sides)
+        ref Section section)
     {
         // Four outer points, then two inner points in reverse, outline one slice of wall.
         var points = new Vector3[6];
         for (var offset = 0; offset <= 3; offset++)
-            points[offset] = Exterior(sides.side + offset, y, outer);
-        points[4] = Exterior(sides.side + 3, y, inner);
-        points[5] = Exterior(sides.side, y, inner);
+            points[offset] = Exterior(section.side + offset, y, outer);
+        points[4] = Exterior(section.side + 3, y, inner);
+        points[5] = Exterior(section.side, y, inner);
         return points;
     }
 }

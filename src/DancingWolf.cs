@@ -38,20 +38,20 @@ static Material Surface(string name,Color32 color,Texture2D texture=null,float g
 /// colour darkens by at most about 13 percent (221/255). Apply(true, true) builds the mipmaps and
 /// drops the CPU copy, so the pixels can't be edited afterwards.
 /// </summary>
-static Texture2D Fur(){var y=new Texture2D(128,128,TextureFormat.RGBA32,true){wrapMode=TextureWrapMode.Repeat};var p=new Color32[16384];var r=new System.Random(51439);for(int i=0;i<p.Length;i++){byte v=(byte)r.Next(221,255);p[i]=new Color32(v,v,v,255);}y.SetPixels32(p);y.Apply(true,true);return y;}
+static Texture2D Fur(){var texture=new Texture2D(128,128,TextureFormat.RGBA32,true){wrapMode=TextureWrapMode.Repeat};var pixels=new Color32[16384];var random=new System.Random(51439);for(int i=0;i<pixels.Length;i++){byte v=(byte)random.Next(221,255);pixels[i]=new Color32(v,v,v,255);}texture.SetPixels32(pixels);texture.Apply(true,true);return texture;}
 /// <summary>
 /// One reference vector serves the whole path, so the rings don't twist between sections. It
 /// switches to right when the path runs within about 45 degrees of forward, where the cross product
 /// would shrink. Each ring's axis points between its neighbours, and is one-sided at the ends. The
 /// path needs at least two sections whose end centres differ.
 /// </summary>
-static Vector3[][] Taper(Section[] path,int sides){var rings=new Vector3[path.Length][];var flat=(path[path.Length-1].Center-path[0].Center).normalized;var reference=Mathf.Abs(Vector3.Dot(flat,Vector3.forward))<.71f?Vector3.forward:Vector3.right;for(int i=0;i<path.Length;i++){var axis=(path[Mathf.Min(i+1,path.Length-1)].Center-path[Mathf.Max(0,i-1)].Center).normalized;rings[i]=Ring(path[i],axis,reference,sides);}return rings;}
+static Vector3[][] Taper(Section[] path,int sides){var rings=new Vector3[path.Length][];var direction=(path[path.Length-1].Center-path[0].Center).normalized;var reference=Mathf.Abs(Vector3.Dot(direction,Vector3.forward))<.71f?Vector3.forward:Vector3.right;for(int i=0;i<path.Length;i++){var axis=(path[Mathf.Min(i+1,path.Length-1)].Center-path[Mathf.Max(0,i-1)].Center).normalized;rings[i]=Ring(path[i],axis,reference,sides);}return rings;}
 /// <summary>
 /// size.y lies along the axis, and x and z lie across it. Latitudes stop at ±1.565 rather than
 /// ±pi/2, so the end rings keep a small radius (cos 1.565 ≈ 0.006) instead of collapsing. Rows must
 /// be at least 2.
 /// </summary>
-static Vector3[][] Oval(Vector3 center,Vector3 size,Vector3 axis,int sides,int rows,float floor=float.NegativeInfinity){axis=axis.normalized;var reference=Mathf.Abs(Vector3.Dot(axis,Vector3.forward))<.85f?Vector3.forward:Vector3.up;var rings=new Vector3[rows][];for(int i=0;i<rows;i++){float t=Mathf.Lerp(-1.565f,1.565f,i/(float)(rows-1)),ring=Mathf.Cos(t);var section=new Section(center+axis*(size.y*Mathf.Sin(t)),size.x*ring,size.z*ring);rings[i]=Ring(section,axis,reference,sides);for(int j=0;j<sides;j++)rings[i][j].y=Mathf.Max(floor,rings[i][j].y);}return rings;}
+static Vector3[][] Oval(Vector3 center,Vector3 size,Vector3 axis,int sides,int rows,float floor=float.NegativeInfinity){axis=axis.normalized;var reference=Mathf.Abs(Vector3.Dot(axis,Vector3.forward))<.85f?Vector3.forward:Vector3.up;var rings=new Vector3[rows][];for(int i=0;i<rows;i++){float t=Mathf.Lerp(-1.565f,1.565f,i/(float)(rows-1)),radius=Mathf.Cos(t);var section=new Section(center+axis*(size.y*Mathf.Sin(t)),size.x*radius,size.z*radius);rings[i]=Ring(section,axis,reference,sides);for(int j=0;j<sides;j++)rings[i][j].y=Mathf.Max(floor,rings[i][j].y);}return rings;}
 /// <summary>
 /// Width scales u and Depth scales v, both perpendicular to the axis. An axis parallel to the
 /// reference makes both zero and collapses the ring onto its centre.

@@ -76,30 +76,30 @@ internal sealed class HeldMoonPrism : MonoBehaviour
         });
         component.crownStars = EdwardSparkles.Create(prefab.transform, material.shader, "Moon Prism pink stars", new Color(1.65f, 0.12f, 0.68f), star);
         component.roomStars = EdwardSparkles.Create(prefab.transform, material.shader, "Moon Prism turquoise stars", new Color(0.1f, 1.55f, 0.91f), star);
-        ParticleSystem.MainModule roomMain = component.roomStars.main;
-        roomMain.startLifetime = new ParticleSystem.MinMaxCurve(0.65f, 1.45f);
-        roomMain.startSpeed = new ParticleSystem.MinMaxCurve(0.26f, 1.7f);
-        roomMain.startSize = new ParticleSystem.MinMaxCurve(0.11f, 0.38f);
-        roomMain.maxParticles = 120;
-        ParticleSystem.ShapeModule roomShape = component.roomStars.shape;
-        roomShape.radius = 4.8f;
-        roomShape.radiusThickness = 1f;
-        ParticleSystem.EmissionModule roomEmission = component.roomStars.emission;
-        roomEmission.rateOverTime = 64f;
+        ParticleSystem.MainModule mainModule = component.roomStars.main;
+        mainModule.startLifetime = new ParticleSystem.MinMaxCurve(0.65f, 1.45f);
+        mainModule.startSpeed = new ParticleSystem.MinMaxCurve(0.26f, 1.7f);
+        mainModule.startSize = new ParticleSystem.MinMaxCurve(0.11f, 0.38f);
+        mainModule.maxParticles = 120;
+        ParticleSystem.ShapeModule shapeModule = component.roomStars.shape;
+        shapeModule.radius = 4.8f;
+        shapeModule.radiusThickness = 1f;
+        ParticleSystem.EmissionModule emissionModule = component.roomStars.emission;
+        emissionModule.rateOverTime = 64f;
         component.rays = EdwardSparkles.Create(prefab.transform, material.shader, "Moon Prism light streaks", new Color(0.72f, 0.22f, 1.55f), star);
         // The variable now refers to the rays' module. Module writes apply straight to that
         // particle system.
-        roomMain = component.rays.main;
-        roomMain.startLifetime = new ParticleSystem.MinMaxCurve(0.34f, 0.72f);
-        roomMain.startSpeed = new ParticleSystem.MinMaxCurve(2f, 4.2f);
-        roomMain.startSize = new ParticleSystem.MinMaxCurve(0.1f, 0.23f);
-        roomMain.maxParticles = 24;
-        roomShape = component.rays.shape;
-        roomShape.radius = 2.8f;
-        roomEmission = component.rays.emission;
-        roomEmission.rateOverTime = 14f;
+        mainModule = component.rays.main;
+        mainModule.startLifetime = new ParticleSystem.MinMaxCurve(0.34f, 0.72f);
+        mainModule.startSpeed = new ParticleSystem.MinMaxCurve(2f, 4.2f);
+        mainModule.startSize = new ParticleSystem.MinMaxCurve(0.1f, 0.23f);
+        mainModule.maxParticles = 24;
+        shapeModule = component.rays.shape;
+        shapeModule.radius = 2.8f;
+        emissionModule = component.rays.emission;
+        emissionModule.rateOverTime = 14f;
         // Nine streaks burst out at the start of each Play.
-        roomEmission.SetBursts(new[] { new ParticleSystem.Burst(0f, 9) });
+        emissionModule.SetBursts(new[] { new ParticleSystem.Burst(0f, 9) });
         ParticleSystemRenderer rayRenderer = component.rays.GetComponent<ParticleSystemRenderer>();
         rayRenderer.renderMode = ParticleSystemRenderMode.Stretch;
         rayRenderer.lengthScale = 3.1f;
@@ -146,18 +146,18 @@ internal sealed class HeldMoonPrism : MonoBehaviour
         rays.transform.position = center;
         speaker.transform.position = center;
         double time = PhotonNetwork.InRoom ? PhotonNetwork.Time : Time.timeAsDouble;
-        // One colour and sweep cycle every 5.6 s on the shared clock; tempo runs from 0 to 1.
-        float tempo = (float)(time % 5.6d) / 5.6f;
-        float angle = tempo * (Mathf.PI * 2f);
+        // One colour and sweep cycle every 5.6 s on the shared clock; phase runs from 0 to 1.
+        float phase = (float)(time % 5.6d) / 5.6f;
+        float angle = phase * (Mathf.PI * 2f);
         Aim(firstSweep, center, angle, 0.18f);
         // The second beam points the opposite way and tilts down while the first tilts up.
         Aim(secondSweep, center, angle + Mathf.PI, -0.13f);
-        fill.color = Spectrum(tempo);
+        fill.color = Spectrum(phase);
         // Offsets along the spectrum keep the fill and the two sweeps different colours.
-        firstSweep.color = Spectrum(tempo + 0.35f);
-        secondSweep.color = Spectrum(tempo + 0.68f);
+        firstSweep.color = Spectrum(phase + 0.35f);
+        secondSweep.color = Spectrum(phase + 0.68f);
         glareTint = Color.Lerp(fill.color, Color.white, 0.16f);
-        SetCrystalGlow(Spectrum(tempo + 0.12f) * 1.45f);
+        SetCrystalGlow(Spectrum(phase + 0.12f) * 1.45f);
         SetShining(true);
         // Scans run every 0.12 s at most. SetShining(true) above sets the next scan to now, so the
         // first held frame always scans; moving the call below this check would delay it.

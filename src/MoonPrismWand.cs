@@ -78,16 +78,16 @@ internal static class MoonPrismWand
         // -outerOffset (about 0.0846). For the outer arc, -cos(a)*0.137 gives -outerOffset. For
         // the inner arc, 0.054 - (outerOffset + 0.054) gives the same value, so the two arcs meet
         // at the horn tips.
-        var outerRadius = MathF.Acos(outerOffset / 0.137f);
-        var innerRadius = MathF.Acos((outerOffset + 0.054f) / 0.112f);
+        var outerHalfAngle = MathF.Acos(outerOffset / 0.137f);
+        var innerHalfAngle = MathF.Acos((outerOffset + 0.054f) / 0.112f);
         var rows = new Vector3[29][];
         for (var i = 0; i < rows.Length; i++)
         {
             // Stopping at ±0.996 instead of ±1 keeps the tips slightly apart, so each row's
             // half-width and radius stay above zero. With 29 rows, i/28 reaches both ends.
             var t = Mathf.Lerp(-0.996f, 0.996f, i / 28f);
-            var outerAngle = outerRadius * t;
-            var innerAngle = innerRadius * t;
+            var outerAngle = outerHalfAngle * t;
+            var innerAngle = innerHalfAngle * t;
             var outer = new Vector3(-MathF.Cos(outerAngle) * 0.137f, 0, 0.239f + MathF.Sin(outerAngle) * 0.137f);
             var inner = new Vector3(0.054f - MathF.Cos(innerAngle) * 0.112f, 0, 0.239f + MathF.Sin(innerAngle) * 0.112f);
             var half = (outer - inner) * 0.5f;

@@ -90,11 +90,11 @@ namespace ValsaFen {
 				// matches the setting.
 				Vector3[] linkSetting = Array.ConvertAll(outline, p => Point(start + new Vector2(p.x * cos - p.y * sin, p.x * sin + p.y * cos) * 1.14f, -0.012f));
 				Vector2 direction = end - start;
-				Vector2 normal = direction.normalized;
+				Vector2 along = direction.normalized;
 				// Adds the pin's end, at the same 0.005 half-width as Pin, so the hitbox covers
 				// the gap to the next link.
-				Vector2 tangentEnd = new Vector2(-normal.y, normal.x) * 0.005f;
-				hitboxes.Prism(linkSetting.Concat(new[] { Point(end + tangentEnd, 0.022f), Point(end - tangentEnd, 0.022f) }), true);
+				Vector2 thickness = new Vector2(-along.y, along.x) * 0.005f;
+				hitboxes.Prism(linkSetting.Concat(new[] { Point(end + thickness, 0.022f), Point(end - thickness, 0.022f) }), true);
 				Gem(new[] { metal }, outline, start, angle, 1.14f, -0.012f, 0.013f);
 				Gem(lowerFacets, outline, start, angle, 1f, 0.009f, 0.022f);
 			}
@@ -155,8 +155,8 @@ namespace ValsaFen {
 			Vector3[] middle = new Vector3[count], top = new Vector3[count], low = new Vector3[count];
 			float sin = Mathf.Sin(angle), cos = Mathf.Cos(angle);
 			for (int i = 0; i < count; i++) {
-				Vector2 rotated = outline[i];
-				Vector2 local = new Vector2(rotated.x * cos - rotated.y * sin, rotated.x * sin + rotated.y * cos) * scale;
+				Vector2 point = outline[i];
+				Vector2 local = new Vector2(point.x * cos - point.y * sin, point.x * sin + point.y * cos) * scale;
 				low[i] = Point(center + local * 0.90f, bottom);
 				middle[i] = Point(center + local, Mathf.Lerp(bottom, crown, 0.34f));
 				top[i] = Point(center + local * 0.68f, crown);
