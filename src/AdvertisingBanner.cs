@@ -159,8 +159,8 @@ internal sealed class AdvertisingBanner : MonoBehaviour
         var uvs = new List<Vector2>();
         var front = new List<int>();
         var plain = new List<int>();
-        var columns = Columns + 1;
-        var backStart = columns * (Rows + 1);
+        var rowStride = Columns + 1;
+        var backStart = rowStride * (Rows + 1);
 
         for (var side = 0; side < 2; side++)
         {
@@ -178,10 +178,10 @@ internal sealed class AdvertisingBanner : MonoBehaviour
                     if (row == 0 || column == 0) continue;
 
                     // a is the lower-left corner; back indices are offset by backStart (325).
-                    var a = side * backStart + (row - 1) * columns + (column - 1);
+                    var a = side * backStart + (row - 1) * rowStride + (column - 1);
                     var b = a + 1;
-                    var c = a + columns + 1;
-                    var d = a + columns;
+                    var c = a + rowStride + 1;
+                    var d = a + rowStride;
                     // The back lists its corners in reverse order so it faces the other way.
                     if (side == 0) Quad(front, a, b, c, d);
                     else Quad(plain, b, a, d, c);
@@ -196,15 +196,15 @@ internal sealed class AdvertisingBanner : MonoBehaviour
         for (var column = 0; column < Columns; column++)
         {
             JoinBorder(column, column + 1, ref faces);
-            var top = Rows * columns + column;
+            var top = Rows * rowStride + column;
             JoinBorder(top + 1, top, ref faces);
         }
         for (var row = 0; row < Rows; row++)
         {
-            var left = row * columns;
+            var left = row * rowStride;
             var right = left + Columns;
-            JoinBorder(left + columns, left, ref faces);
-            JoinBorder(right, right + columns, ref faces);
+            JoinBorder(left + rowStride, left, ref faces);
+            JoinBorder(right, right + rowStride, ref faces);
         }
 
         var mesh = new Mesh
@@ -224,14 +224,14 @@ internal sealed class AdvertisingBanner : MonoBehaviour
     }
 
     /// <summary>
-    /// a and b are front indices; adding c.backStart reaches their back twins.
+    /// a and b are front indices; adding faces.backStart reaches their back twins.
     /// </summary>
-    private static void JoinBorder(int a, int b, ref GridFaces c) => Quad(
-        c.plain,
+    private static void JoinBorder(int a, int b, ref GridFaces faces) => Quad(
+        faces.plain,
         b,
         a,
-        a + c.backStart,
-        b + c.backStart);
+        a + faces.backStart,
+        b + faces.backStart);
 
     /// <summary>
     /// Makes triangles a-b-c and a-c-d; reversing the corner order flips the facing.

@@ -48,7 +48,7 @@ namespace ValsaFen
         private static void AfterGrab(PhysGrabObject __instance)
         {
             if (SemiFunc.IsMasterClientOrSingleplayer() && __instance.playerGrabbing.Count > 0
-                && __instance.TryGetComponent<DoshirakLid>(out var dough)) dough.Open();
+                && __instance.TryGetComponent<DoshirakLid>(out var doshirakLid)) doshirakLid.Open();
         }
 
         private void Open()

@@ -72,9 +72,9 @@ namespace ValsaFen
             {
                 // Both values run from 0 to 2π and every sine uses whole-number multiples of them,
                 // so the grain tiles seamlessly with Repeat wrapping.
-                float column01 = column / (float)size * 2f * Mathf.PI, row01 = row / (float)size * 2f * Mathf.PI;
-                float veins = Mathf.Sin(row01 * 22f + Mathf.Sin(column01 * 2f) * 0.72f + Mathf.Sin(row01 * 5f + column01) * 0.9f) * 0.55f
-                              + Mathf.Sin(row01 * 47f + column01 * 2f) * 0.19f + Mathf.Sin(row01 * 6f + Mathf.Cos(column01) * 1.6f) * 0.26f;
+                float columnAngle = column / (float)size * 2f * Mathf.PI, rowAngle = row / (float)size * 2f * Mathf.PI;
+                float veins = Mathf.Sin(rowAngle * 22f + Mathf.Sin(columnAngle * 2f) * 0.72f + Mathf.Sin(rowAngle * 5f + columnAngle) * 0.9f) * 0.55f
+                              + Mathf.Sin(rowAngle * 47f + columnAngle * 2f) * 0.19f + Mathf.Sin(rowAngle * 6f + Mathf.Cos(columnAngle) * 1.6f) * 0.26f;
                 // veins stays within ±1 (0.55 + 0.19 + 0.26), so red runs from 80 to 136 and never
                 // overflows a byte.
                 pixels[row * size + column] = new Color32((byte)(108 + veins * 28), (byte)(62 + veins * 22), (byte)(35 + veins * 16), 255);

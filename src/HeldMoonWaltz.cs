@@ -31,10 +31,10 @@ internal sealed class HeldMoonWaltz : MonoBehaviour
         component.speaker.transform.SetParent(dancers.parent, false);
         component.speaker.transform.localPosition = Vector3.up * 0.038f;
         component.speaker.minDistance = 0.35f;
-        GameObject lit = new("Moonlight inside the music box");
-        lit.transform.SetParent(dancers.parent, false);
-        lit.transform.localPosition = new Vector3(0f, 0.111f, -0.015f);
-        component.lakeLight = lit.AddComponent<Light>();
+        GameObject moonlight = new("Moonlight inside the music box");
+        moonlight.transform.SetParent(dancers.parent, false);
+        moonlight.transform.localPosition = new Vector3(0f, 0.111f, -0.015f);
+        component.lakeLight = moonlight.AddComponent<Light>();
         component.lakeLight.type = LightType.Point;
         component.lakeLight.color = new Color(0.55f, 0.73f, 1f);
         component.lakeLight.range = 0.26f;

@@ -28,9 +28,9 @@ internal sealed class HeldPlayerSound : MonoBehaviour
         // Copies the mixer group of any existing source, inactive ones included. With none found,
         // the default output is kept.
         AudioSource model = prefab.GetComponentInChildren<AudioSource>(true);
-        GameObject spatialName = new(name);
-        spatialName.transform.SetParent(prefab.transform, false);
-        AudioSource source = spatialName.AddComponent<AudioSource>();
+        GameObject speakerObject = new(name);
+        speakerObject.transform.SetParent(prefab.transform, false);
+        AudioSource source = speakerObject.AddComponent<AudioSource>();
         source.playOnAwake = false;
         // Loops until stopped; full 3D sound fading linearly to silence at the given range.
         source.loop = true;

@@ -60,19 +60,19 @@ internal sealed class HeldTeaPhrases : MonoBehaviour
             "ValsaFen.tea-phrases.txt") ?? throw new InvalidDataException("Missing tea phrases."))
         using (StreamReader reader = new(stream))
         {
-            List<string> values = new();
-            string value;
-            while ((value = reader.ReadLine()) != null)
+            List<string> phrases = new();
+            string phrase;
+            while ((phrase = reader.ReadLine()) != null)
             {
-                if (string.IsNullOrWhiteSpace(value))
-                    throw new InvalidDataException("Empty tea phrase " + (values.Count + 1));
-                values.Add(value);
+                if (string.IsNullOrWhiteSpace(phrase))
+                    throw new InvalidDataException("Empty tea phrase " + (phrases.Count + 1));
+                phrases.Add(phrase);
             }
             // ChoosePhrase skips the previous index, so one phrase would yield index 1, past the
             // array.
-            if (values.Count < 2) throw new InvalidDataException("Expected at least two tea phrases.");
+            if (phrases.Count < 2) throw new InvalidDataException("Expected at least two tea phrases.");
             // Phrase indices are later passed to Play, so the count is given here.
-            SoloTeaVoice.LoadClips(values.Count);
+            SoloTeaVoice.LoadClips(phrases.Count);
             Harmony harmony = new("ValsaFen.TeaPotion");
             harmony.Patch(AccessTools.Method(typeof(ValuableLovePotion), nameof(ValuableLovePotion.Start)),
                 postfix: Patch(nameof(SelectHearts)));
@@ -86,7 +86,7 @@ internal sealed class HeldTeaPhrases : MonoBehaviour
                 prefix: Patch(nameof(ChooseCupPhrase)));
             harmony.Patch(AccessTools.Method(typeof(ChatManager), nameof(ChatManager.PossessChat)),
                 prefix: Patch(nameof(SetCupLocale)));
-            lines = values.ToArray();
+            lines = phrases.ToArray();
         }
     }
 
