@@ -58,7 +58,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         // Validation runs before the storage exists, so a throw here leaves nothing to clean up.
         var template = Resources.Load<GameObject>(TemplatePath);
-        if (template is null || !template.TryGetComponent(out ValuableObject valuable) ||
+        if (template is null || !template.TryGetComponent(out ValuableObject _) ||
             !template.TryGetComponent(out PhysGrabObject _) ||
             !template.TryGetComponent(out RoomVolumeCheck _)) throw new InvalidOperationException("Required vanilla valuable prefab was not found: " + TemplatePath);
         // Inactive storage keeps cloning invisible.

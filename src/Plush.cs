@@ -31,7 +31,7 @@ namespace ValsaFen
             var emission = system.emission;
             emission.enabled = true;
             emission.rateOverTime = 45f;
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)22) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 22) });
             var shape = system.shape;
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Sphere;
